@@ -33,7 +33,7 @@ namespace Updater {
                         return;
                     }
                     //wait for process to end
-                    while(Process.GetProcesses().ToList().Any(p => p.ProcessName.Contains("Dota 2 Tagger")))
+                    while(Process.GetProcesses().Any(p => p.ProcessName.Contains("Dota 2 Tagger")))
                     {
                         Thread.Sleep(250);
                     }
